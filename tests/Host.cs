@@ -21,14 +21,11 @@ namespace HoodwinkVoice.Tests {
         internal static readonly string ShippedMap = File.ReadAllText(Path.Combine(Folder, "voice_events.json"));
         protected readonly StringWriter Log = new StringWriter();
         private readonly List<GameObject> objects = new List<GameObject>();
-        static Host() {
-            new GameObject().AddComponent<RoR2.Console>();
-            foreach (string name in new[] { "volume_master", "volume_sfx", "audio_focused_only" }) new RoR2.ConVar.BaseConVar(name, "");
-        }
+        static Host() { new GameObject().AddComponent<RoR2.Console>(); }
         protected Host() {
             WindowsStandIn.ReportWin32NT();
             System.Console.SetOut(Log);
-            Set("volume_master", "100"); Set("volume_sfx", "100"); Set("audio_focused_only", "0");
+            new RoR2.ConVar.BaseConVar("volume_master", "100"); new RoR2.ConVar.BaseConVar("volume_sfx", "100"); new RoR2.ConVar.BaseConVar("audio_focused_only", "0");
             PauseManager.isPaused = false; Application.isFocused = true;
         }
         protected static void Set(string name, string value) { RoR2.Console.instance.FindConVar(name).SetString(value); }

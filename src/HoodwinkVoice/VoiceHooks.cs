@@ -25,7 +25,7 @@ namespace HoodwinkVoice {
         internal static bool BeginLocalBody(CharacterBody body) { return body.master && deadMasters.Remove(body.master); }
         internal static void RememberDeath(CharacterBody body) { if (body.master) deadMasters.Add(body.master); }
         // VoiceBody keeps to the local body itself.
-        private static void OnBodyStart(CharacterBody body) { if (body.isPlayerControlled && !body.GetComponent<VoiceBody>()) body.gameObject.AddComponent<VoiceBody>(); }
+        private static void OnBodyStart(CharacterBody body) { if (body.isPlayerControlled) body.gameObject.AddComponent<VoiceBody>(); }
         private static void OnCharacterDeath(DamageReport report) {
             VoiceBody voice = report.victimBody ? report.victimBody.GetComponent<VoiceBody>() : null;
             if (voice) voice.ReportDeath();
